@@ -264,7 +264,7 @@ namespace JsdEditor
             Document.Dirty=true; revision=nextRevision=nextRevision+1;
         }
         public void Undo(){if(!CanUndo)return;UndoState old=undo[undo.Count-1];undo.RemoveAt(undo.Count-1);undoBytes-=old.Size;Document=old.Document;Selected=old.Selected;Tile=old.Tile;revision=old.Revision;}
-        public void Save(string path){byte[] bytes=Document.Serialize();JsdDocument.AtomicWrite(path,bytes);Document.Original=bytes;Document.Dirty=false;savedRevision=revision;PathName=Path.GetFullPath(path);}
+        public void Save(string path){byte[] bytes=Document.Serialize();StiDocument.AtomicWrite(path,bytes);Document.Original=bytes;Document.Dirty=false;savedRevision=revision;PathName=Path.GetFullPath(path);}
         public JsdStructure Current { get { return Document!=null && Selected>=0 && Selected<Document.Count ? Document.Structures[Selected] : null; } }
         public JsdTile CurrentTile { get { JsdStructure s=Current;return s==null||s.Tiles.Count==0?null:s.Tiles[Math.Max(0,Math.Min(Tile,s.Tiles.Count-1))]; } }
         public string GraphicNote="";

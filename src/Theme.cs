@@ -109,6 +109,8 @@ namespace JsdEditor
         /// </summary>
         public static Font Font(float size, FontStyle style) { return new Font("Segoe UI", size, style); }
 
+        public static Font Font(float size) { return Font(size, FontStyle.Regular); }
+
         public static void Style(Button b)
         {
             // With visual-style back colour left on, BackColor is ignored. FlatAppearance colours

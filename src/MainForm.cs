@@ -151,8 +151,8 @@ namespace JsdEditor {
                         // Each checkbox sets or clears exactly one bit of Flags and leaves the
                         // other 31 bits alone.
                         Session.Change("Флаг: " + JsdInfo.FlagNames[sampleBit], d => { var s = d.Structures[Session.Selected]; if (FlagChecks[sampleBit].Checked) { s.Flags |= JsdInfo.FlagBits[sampleBit]; } else { s.Flags &= ~JsdInfo.FlagBits[sampleBit]; } });
+                        RefreshAll();
                     }
-                    RefreshAll();
                 };
             }
             TileGrid.SelectionChanged += (_, __) => {
@@ -475,7 +475,7 @@ namespace JsdEditor {
             LocGrid.BorderStyle = BorderStyle.FixedSingle; LocGrid.RowHeadersVisible = false; LocGrid.AllowUserToAddRows = false;
             LocGrid.AllowUserToDeleteRows = false; LocGrid.AllowUserToResizeRows = false;
             LocGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing; LocGrid.ColumnHeadersHeight = 26;
-            LocGrid.EditMode = DataGridViewEditMode.EditOnEnter; LocGrid.SelectionMode = DataGridViewSelectionMode.CellSelect;
+            LocGrid.SelectionMode = DataGridViewSelectionMode.CellSelect;
             LocGrid.MultiSelect = false;
             LocGrid.DefaultCellStyle.BackColor = Theme.Field; LocGrid.DefaultCellStyle.ForeColor = Theme.Text;
             LocGrid.DefaultCellStyle.SelectionBackColor = Theme.Checked; LocGrid.DefaultCellStyle.SelectionForeColor = Theme.Text;

@@ -182,9 +182,10 @@ namespace JsdEditor
             // An unchanged document returns the exact loaded bytes.
             if (!Dirty && Original != null) return Original;
             byte[] header = (byte[])Header.Clone();
-            StiDocument.Put16(header, 4, Count); StiDocument.Put16(header, 6, Stored); StiDocument.Put16(header, 8, DataSize);
+            int stored = Stored;
+            StiDocument.Put16(header, 4, Count); StiDocument.Put16(header, 6, stored); StiDocument.Put16(header, 8, DataSize);
             StiDocument.Put16(header, 14, TileLocs.Count);
-            if (Stored > 0) header[10] |= 0x02;
+            if (stored > 0) header[10] |= 0x02;
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter w = new BinaryWriter(ms))
             {

@@ -450,7 +450,7 @@ namespace JsdEditor {
             tr2.Controls.Add(TileRoof); tr2.Controls.Add(TilePassable); col.Controls.Add(tr2);
             needsTile.AddRange(new Control[] { addTile, removeTile, TileX, TileY, VehicleHit, TileRoof, TilePassable, clearProfile, fillProfile });
 
-            auxBlock.Width = 368; auxBlock.Height = 330; auxBlock.BackColor = Theme.Panel; auxBlock.Margin = new Padding(0, 6, 0, 8);
+            auxBlock.Width = 368; auxBlock.Height = 393; auxBlock.BackColor = Theme.Panel; auxBlock.Margin = new Padding(0, 6, 0, 8);
             chrome.Add(auxBlock);
             var auxCol = new FlowLayoutPanel() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Width = 368, BackColor = Theme.Panel };
             chrome.Add(auxCol);

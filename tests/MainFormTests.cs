@@ -255,6 +255,9 @@ namespace JsdEditor.Tests
                 Assert.Equal("-1", f.LocGrid.Rows[0].Cells[1].Value.ToString());
                 Assert.False(e.Session.CanUndo);
                 e.Edit("Таблица тайлов", () => f.LocGrid.Rows[1].Cells[0].Value = "300", locs, new[] { 1, -1, 127, 2 });
+                Control block = f.LocGrid.Parent.Parent;
+                foreach (Button b in new[] { e.Find<Button>("+ строка"), e.Find<Button>("− строка") })
+                    Assert.True(block.ClientRectangle.Contains(block.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), b.Text + " вне aux-блока");
                 e.Edit("Строка таблицы тайлов", () => e.Click("+ строка"), locs, new[] { 1, -1, 0, 2, 0, 0 });
                 e.Edit("Удаление строки таблицы", () => e.Click("− строка"), locs, new[] { 1, -1 });
             }

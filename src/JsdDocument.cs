@@ -119,14 +119,13 @@ namespace JsdEditor
         public bool HasAux { get { return (FileFlags & 0x01) != 0; } }
         public bool HasStructures { get { return (FileFlags & 0x02) != 0; } }
 
-        private static void Need(bool ok, string message) { if (!ok) throw new InvalidDataException(message); }
-        private static void Have(byte[] b, int at, int size) { Need((long)at + size <= b.Length, "Файл обрезан: блок выходит за границы JSD."); }
+        private static void Have(byte[] b, int at, int size) { StiDocument.Need((long)at + size <= b.Length, "Файл обрезан: блок выходит за границы JSD."); }
 
         public static JsdDocument Load(string path) { return Parse(File.ReadAllBytes(path)); }
 
         public static JsdDocument Parse(byte[] data)
         {
-            Need(data.Length >= 16 && data[0] == 'J' && data[1] == '2' && data[2] == 'S' && data[3] == 'D', "Это не файл JSD (J2SD).");
+            StiDocument.Need(data.Length >= 16 && data[0] == 'J' && data[1] == '2' && data[2] == 'S' && data[3] == 'D', "Это не файл JSD (J2SD).");
             JsdDocument doc = new JsdDocument();
             Buffer.BlockCopy(data, 0, doc.Header, 0, 16);
             doc.Original = data;
@@ -152,7 +151,7 @@ namespace JsdEditor
                 {
                     Have(data, pos, 16);
                     int number = StiDocument.U16(data, pos + 8), tiles = data[pos + 3];
-                    Need(number < count && doc.Structures[number] == null, "Некорректный номер структуры: " + number + ".");
+                    StiDocument.Need(number < count && doc.Structures[number] == null, "Некорректный номер структуры: " + number + ".");
                     JsdStructure s = new JsdStructure
                     {
                         Armour = data[pos], HitPoints = data[pos + 1], Density = data[pos + 2], Flags = StiDocument.U32(data, pos + 4),

@@ -30,7 +30,7 @@ namespace JsdEditor
         public static uint U32(byte[] b, int p) { return BitConverter.ToUInt32(b, p); }
         public static void Put16(byte[] b, int p, int v) { Buffer.BlockCopy(BitConverter.GetBytes((ushort)v), 0, b, p, 2); }
         public static void Put32(byte[] b, int p, uint v) { Buffer.BlockCopy(BitConverter.GetBytes(v), 0, b, p, 4); }
-        private static void Need(bool ok, string message) { if (!ok) throw new InvalidDataException(message); }
+        internal static void Need(bool ok, string message) { if (!ok) throw new InvalidDataException(message); }
         private static byte[] Slice(byte[] b, int at, int size)
         {
             // Long arithmetic keeps at + size from overflowing.

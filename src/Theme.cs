@@ -14,7 +14,7 @@ namespace JsdEditor
         /// Resolved on every access, so the file lives under the roaming application data folder in
         /// a JSDEditor subfolder.
         /// </summary>
-        static string SettingsPath
+        internal static string SettingsPath
         {
             get
             {

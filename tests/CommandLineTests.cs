@@ -72,7 +72,7 @@ namespace JsdEditor.Tests
     /// <summary>Puts the user's theme settings file back as it was found.</summary>
     internal sealed class KeptTheme : IDisposable
     {
-        readonly string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JSDEditor", "theme.txt");
+        readonly string path = Theme.SettingsPath;
         readonly string kept;
         internal KeptTheme() { kept = File.Exists(path) ? File.ReadAllText(path) : null; }
         public void Dispose()

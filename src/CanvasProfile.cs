@@ -125,7 +125,10 @@ namespace JsdEditor
                 return;
             }
             StiFrame frame = document.Frames[this.frame];
-            focus = new Rectangle(frame.X, frame.Y, frame.Width, frame.Height);
+            // Without offsets the frame sits at image (0,0), where ImageRect draws it.
+            focus = useOffsets && document.Etrle
+                ? new Rectangle(frame.X, frame.Y, frame.Width, frame.Height)
+                : new Rectangle(0, 0, frame.Width, frame.Height);
             // Frames share one coordinate space only in Etrle documents with several frames. Then
             // focus is the union, so switching frames does not move the view.
             if (useOffsets && document.Etrle && document.Frames.Count > 1)
@@ -220,14 +223,15 @@ namespace JsdEditor
 
         /// <summary>
         /// Screen point of image coordinate (0,0). Focus is centred when it fits, otherwise it sits
-        /// 48 px in. AutoScrollPosition is negative while scrolled.
+        /// 48 px in, plus the part of world left of or above it. AutoScrollPosition is negative
+        /// while scrolled.
         /// </summary>
         Point Origin()
         {
             int documentWidth = ScaledSize(focus.Width);
             int documentHeight = ScaledSize(focus.Height);
-            int x = Math.Max(48, (ClientSize.Width - documentWidth) / 2);
-            int y = Math.Max(48, (ClientSize.Height - documentHeight) / 2);
+            int x = Math.Max(48 + Scaled(Math.Max(0, focus.X - world.X)), (ClientSize.Width - documentWidth) / 2);
+            int y = Math.Max(48 + Scaled(Math.Max(0, focus.Y - world.Y)), (ClientSize.Height - documentHeight) / 2);
             return new Point(
                 x + AutoScrollPosition.X - Scaled(focus.X),
                 y + AutoScrollPosition.Y - Scaled(focus.Y));

@@ -150,7 +150,7 @@ namespace JsdEditor
                     p[1] = Project(u0 + 5, v0, 0, out d);
                     p[2] = Project(u0 + 5, v0 + 5, 0, out d);
                     p[3] = Project(u0, v0 + 5, 0, out d);
-                    g.DrawPolygon(t == 0 ? selPen : grid, p);
+                    g.DrawPolygon(t == selected ? selPen : grid, p);
                 }
 
             List<Cube> ordered = new List<Cube>(cubes);

@@ -212,12 +212,14 @@ namespace JsdEditor {
                 int value;
                 // Text that does not parse as an integer is dropped by reloading the grid, which
                 // puts the stored value back into the cell.
-                if (raw == null || !int.TryParse(raw.ToString(), out value)) { RefreshLocGrid(); return; }
+                if (raw == null || !int.TryParse(raw.ToString(), out value)) { BeginInvoke((Action)RefreshLocGrid); return; }
                 // Values are clamped to the sbyte range before the cast. For example, 300 is
                 // stored as 127 and −500 as −128.
                 value = Math.Max(-128, Math.Min(127, value));
                 Session.Change("Таблица тайлов", d => { if (column == 0) { d.TileLocs[row].X = (sbyte)value; } else { d.TileLocs[row].Y = (sbyte)value; } });
-                RefreshAll();
+                // Posted like the tile grid's refresh: the edit is committed while the grid is
+                // still moving its current cell, and its rows may not be cleared before that ends.
+                BeginInvoke((Action)(() => RefreshAll()));
             };
             addLoc.Click += (_, __) => { if (Session.Document != null) { Session.Change("Строка таблицы тайлов", d => d.TileLocs.Add(new JsdTileLoc())); RefreshAll(); } };
             // Only the last row is removed, so the indexes of the rows above it stay the same.
@@ -933,13 +935,18 @@ namespace JsdEditor {
 
         void RefreshLocGrid() {
             // refreshing is raised here too, so refilling the rows is ignored by the
-            // CellValueChanged handler when this is called outside RefreshAll.
+            // CellValueChanged handler when this is called outside RefreshAll. Inside RefreshAll
+            // it stays raised afterwards.
+            var outer = refreshing; var cell = LocGrid.CurrentCellAddress;
             refreshing = true;
             try {
                 LocGrid.Rows.Clear();
                 if (Session.Document == null) { return; }
                 foreach (var loc in Session.Document.TileLocs) { LocGrid.Rows.Add(loc.X, loc.Y); }
-            } finally { refreshing = false; }
+                // The current cell is put back, so the cell a click moved to before a posted
+                // refresh stays current.
+                if (cell.Y >= 0 && cell.Y < LocGrid.Rows.Count) { LocGrid.CurrentCell = LocGrid.Rows[cell.Y].Cells[cell.X]; }
+            } finally { refreshing = outer; }
         }
 
         void RefreshCanvas() {

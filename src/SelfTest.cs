@@ -309,7 +309,10 @@ namespace JsdEditor
                         dlg.Memo.Handle, 0x00BA, IntPtr.Zero, IntPtr.Zero);
                     if (lines * dlg.Memo.Font.Height + 4
                         > dlg.Memo.ClientSize.Height)
+                    {
+                        icon.Dispose();
                         return 3;
+                    }
                     using (var shot = new Bitmap(dlg.Width, dlg.Height))
                     {
                         dlg.DrawToBitmap(
@@ -320,6 +323,7 @@ namespace JsdEditor
                 }
             }
             Theme.Use(oldLight);
+            icon.Dispose();
             return 0;
         }
 
@@ -467,7 +471,7 @@ namespace JsdEditor
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
-                    bmp.Save(lightShot.Replace(".png", "-aux.png"), ImageFormat.Png);
+                    bmp.Save(Path.ChangeExtension(lightShot, null) + "-aux" + Path.GetExtension(lightShot), ImageFormat.Png);
                 }
                 // Правка числа кадров aux обратима.
                 if (form.Session.Document.HasAux)

@@ -228,7 +228,8 @@ namespace JsdEditor
             JsdDocument loaded=JsdDocument.Load(path); Document=loaded; PathName=Path.GetFullPath(path);
             Selected=FirstDefined(); Tile=0; undo.Clear(); undoBytes=0; revision=savedRevision=nextRevision=0; Graphic=null; StiPath=null; GraphicNote="";
             string sti=FindSti(PathName);
-            if(sti!=null) SetGraphic(sti);else GraphicNote="Графика не найдена рядом с JSD — откройте STI вручную.";
+            // A damaged graphic does not stop the JSD from opening; its error becomes the note.
+            if(sti!=null) try{SetGraphic(sti);}catch(Exception e){GraphicNote="Графика "+Path.GetFileName(sti)+" не прочитана: "+e.Message;}else GraphicNote="Графика не найдена рядом с JSD — откройте STI вручную.";
         }
         private int FirstDefined(){for(int i=0;i<Document.Count;i++)if(Document.Structures[i]!=null)return i;return 0;}
         public void SetGraphic(string path){StiDocument sti=StiDocument.Load(path);Graphic=sti;StiPath=Path.GetFullPath(path);GraphicNote="";if(Document!=null&&sti.Frames.Count!=Document.Count)GraphicNote="Кадров STI: "+sti.Frames.Count+", структур JSD: "+Document.Count+". Показ по правилу движка (шаг "+FrameStep()+").";}

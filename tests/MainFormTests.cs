@@ -76,6 +76,15 @@ namespace JsdEditor.Tests
                 e.Form.OpenPath(lone);
                 Assert.Null(e.Session.Graphic);
                 Assert.Contains(e.All().OfType<Label>(), l => l.Text == e.Session.GraphicNote && l.Text.StartsWith("Графика не найдена"));
+
+                // A damaged STI beside the JSD: the JSD opens all the same, and the error is the note.
+                string damaged = e.Temp.File("DAMAGED.jsd");
+                File.Copy(e.Path, damaged);
+                File.WriteAllBytes(e.Temp.File("DAMAGED.sti"), new byte[] { 1, 2, 3 });
+                e.Form.OpenPath(damaged);
+                Assert.Equal(damaged, e.Session.PathName);
+                Assert.Null(e.Session.Graphic);
+                Assert.Contains(e.All().OfType<Label>(), l => l.Text == e.Session.GraphicNote && l.Text.StartsWith("Графика DAMAGED.sti не прочитана"));
             }
         }
 
@@ -167,8 +176,14 @@ namespace JsdEditor.Tests
             using (var e = new Editor())
             {
                 uint flags = e.Current.Flags;
+                // The refresh that follows an edit and its undo keeps the selected tile.
+                e.Form.TileGrid.ClearSelection();
+                e.Form.TileGrid.Rows[2].Selected = true;
+                Application.DoEvents();
                 e.Edit("Флаг: Дерево", () => e.Form.FlagChecks[9].Checked = true, () => e.Current.Flags, flags | 0x200);
                 e.Edit("Флаг: Транспорт", () => e.Form.FlagChecks[15].Checked = false, () => e.Current.Flags, flags & ~0x8000U);
+                Application.DoEvents();
+                Assert.Equal(new[] { 2, 2 }, new[] { e.Session.Tile, e.Form.TileGrid.SelectedRows[0].Index });
             }
         }
 
@@ -252,9 +267,10 @@ namespace JsdEditor.Tests
 
                 Func<int[]> locs = () => e.Session.Document.TileLocs.SelectMany(l => new int[] { l.X, l.Y }).ToArray();
                 f.LocGrid.Rows[0].Cells[1].Value = "abc";
+                Application.DoEvents();
                 Assert.Equal("-1", f.LocGrid.Rows[0].Cells[1].Value.ToString());
                 Assert.False(e.Session.CanUndo);
-                e.Edit("Таблица тайлов", () => f.LocGrid.Rows[1].Cells[0].Value = "300", locs, new[] { 1, -1, 127, 2 });
+                e.Edit("Таблица тайлов", () => { f.LocGrid.Rows[1].Cells[0].Value = "300"; Application.DoEvents(); }, locs, new[] { 1, -1, 127, 2 });
                 Control block = f.LocGrid.Parent.Parent;
                 foreach (Button b in new[] { e.Find<Button>("+ строка"), e.Find<Button>("− строка") })
                     Assert.True(block.ClientRectangle.Contains(block.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), b.Text + " вне aux-блока");
@@ -269,6 +285,10 @@ namespace JsdEditor.Tests
             using (var e = new Editor())
             {
                 MainForm f = e.Form;
+                // Unscrolled, the farthest diamonds up and left of the image are still on the canvas.
+                Point c = f.Canvas.BaseCenter();
+                float z = f.Canvas.Zoom;
+                Assert.True(e.Current.Tiles.All(t => c.X + ((t.X - t.Y) * 20 - 20) * z >= 0 && c.Y + ((t.X + t.Y) * 10 - 10) * z >= 0));
                 e.Find<RadioButton>("2×").Checked = true;
                 Assert.False(f.Canvas.AutoFit);
                 Assert.Equal(2f, f.Canvas.Zoom);
@@ -290,6 +310,10 @@ namespace JsdEditor.Tests
                 f.HideZero.Checked = false;
                 Assert.Equal("Показать цвет № 0", f.HideZero.Text);
                 Assert.Equal(e.Session.Graphic.Palette[0].ToArgb(), corner().ToArgb());
+                // Frame 3 sits at (3, −3); without offsets it is centred all the same.
+                f.SelectStructure(3);
+                Rectangle frame = f.Canvas.PlacedRect();
+                Assert.Equal(new Point((f.Canvas.ClientSize.Width - frame.Width) / 2, (f.Canvas.ClientSize.Height - frame.Height) / 2), frame.Location);
                 Assert.False(e.Session.CanUndo);
             }
         }
@@ -297,11 +321,32 @@ namespace JsdEditor.Tests
         [Fact]
         public void CubeViewShowsOneCubePerFilledCell()
         {
-            using (var e = new Editor())
+            // Structure 2's tiles are empty, so only their ground outlines are drawn.
+            using (var e = new Editor(doc => doc.Structures[2].Tiles.ForEach(t => Array.Clear(t.Shape, 0, 25))))
             {
-                Assert.Equal(111, e.Form.Cubes.CubeCount);
-                e.Form.SelectStructure(1);
-                Assert.Equal(8, e.Form.Cubes.CubeCount);
+                MainForm f = e.Form;
+                Assert.Equal(111, f.Cubes.CubeCount);
+                f.SelectStructure(1);
+                Assert.Equal(8, f.Cubes.CubeCount);
+
+                // The selected tile's outline is the one marked.
+                Func<string> shot = () =>
+                {
+                    using (var bmp = new Bitmap(f.Cubes.Width, f.Cubes.Height))
+                    {
+                        f.Cubes.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                        var pixels = new System.Text.StringBuilder();
+                        for (int y = 0; y < bmp.Height; y++) for (int x = 0; x < bmp.Width; x++) pixels.Append(bmp.GetPixel(x, y).ToArgb()).Append(',');
+                        return pixels.ToString();
+                    }
+                };
+                f.SelectStructure(2);
+                string baseTile = shot();
+                f.TileGrid.ClearSelection();
+                f.TileGrid.Rows[2].Selected = true;
+                Application.DoEvents();
+                Assert.Equal(2, e.Session.Tile);
+                Assert.NotEqual(baseTile, shot());
             }
         }
 

@@ -58,11 +58,11 @@ namespace JsdEditor
             AddLink(ForumUrl, right, 74);
             AddLink(TelegramUrl, right, 100);
 
-            var bmp = new PictureBox();
-            bmp.Bounds = new Rectangle(Edge, 54, 64, 64);
-            bmp.BackColor = Theme.Background;
-            bmp.Image = LoadPicture();
-            Controls.Add(bmp);
+            var picture = new PictureBox();
+            picture.Bounds = new Rectangle(Edge, 54, 64, 64);
+            picture.BackColor = Theme.Background;
+            picture.Image = LoadPicture();
+            Controls.Add(picture);
 
             TextBox memo = Memo;
             memo.Multiline = true;

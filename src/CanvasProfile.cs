@@ -176,14 +176,14 @@ namespace JsdEditor
             }
 
             // Only the part of world outside focus adds scroll area.
-            int left_pad = Math.Max(0, focus.X - world.X);
-            int top_pad = Math.Max(0, focus.Y - world.Y);
-            int right_pad = Math.Max(0, world.Right - focus.Right);
-            int bottom_pad = Math.Max(0, world.Bottom - focus.Bottom);
+            int leftPad = Math.Max(0, focus.X - world.X);
+            int topPad = Math.Max(0, focus.Y - world.Y);
+            int rightPad = Math.Max(0, world.Right - focus.Right);
+            int bottomPad = Math.Max(0, world.Bottom - focus.Bottom);
             // Example: zoom 2, focus 100×60 and no padding give 296×216.
             Size size = new Size(
-                ScaledSize(focus.Width) + Scaled(left_pad + right_pad) + 96,
-                ScaledSize(focus.Height) + Scaled(top_pad + bottom_pad) + 96);
+                ScaledSize(focus.Width) + Scaled(leftPad + rightPad) + 96,
+                ScaledSize(focus.Height) + Scaled(topPad + bottomPad) + 96);
             // Assigning only on change avoids needless relayout of the scroll area.
             if (AutoScrollMinSize != size)
                 AutoScrollMinSize = size;

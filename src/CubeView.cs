@@ -186,11 +186,11 @@ namespace JsdEditor
                     for (int fi = 0; fi < 6; fi++)
                     {
                         int[] f = Faces[fi];
-                        PointF a = p[f[0]], b = p[f[1]], ctr = p[f[2]];
+                        PointF p0 = p[f[0]], p1 = p[f[1]], p2 = p[f[2]];
                         // Sign of the cross product of the first two projected edges. Faces are
                         // wound so it is positive only when the face points toward the viewer in
                         // y-down screen space.
-                        if ((b.X - a.X) * (ctr.Y - a.Y) - (b.Y - a.Y) * (ctr.X - a.X) <= 0) continue; // back-face cull
+                        if ((p1.X - p0.X) * (p2.Y - p0.Y) - (p1.Y - p0.Y) * (p2.X - p0.X) <= 0) continue; // back-face cull
                         float[] n = Normals[fi];
                         // Side normals are turned by yaw like positions, then lit from a fixed
                         // direction (0.6, 0.8). A side facing it gets 0.5 + 0.4 = 0.9, one facing

@@ -145,12 +145,12 @@ namespace JsdEditor {
             ZOffsetX.ValueChanged += (_, __) => { if (!refreshing && Session.Current != null) { ChangeByte("Z-смещение X", s => s.ZTileOffsetX = (sbyte)ZOffsetX.Value); } };
             ZOffsetY.ValueChanged += (_, __) => { if (!refreshing && Session.Current != null) { ChangeByte("Z-смещение Y", s => s.ZTileOffsetY = (sbyte)ZOffsetY.Value); } };
             for (var bit = 0; bit < 32; bit++) {
-                var sampleBit = bit;
+                var flag = bit;
                 FlagChecks[bit].CheckedChanged += (_, __) => {
                     if (!refreshing && Session.Current != null) {
                         // Each checkbox sets or clears exactly one bit of Flags and leaves the
                         // other 31 bits alone.
-                        Session.Change("Флаг: " + JsdInfo.FlagNames[sampleBit], d => { var s = d.Structures[Session.Selected]; if (FlagChecks[sampleBit].Checked) { s.Flags |= JsdInfo.FlagBits[sampleBit]; } else { s.Flags &= ~JsdInfo.FlagBits[sampleBit]; } });
+                        Session.Change("Флаг: " + JsdInfo.FlagNames[flag], d => { var s = d.Structures[Session.Selected]; if (FlagChecks[flag].Checked) { s.Flags |= JsdInfo.FlagBits[flag]; } else { s.Flags &= ~JsdInfo.FlagBits[flag]; } });
                         RefreshAll();
                     }
                 };
@@ -187,11 +187,11 @@ namespace JsdEditor {
                 }
             };
             for (var layer = 0; layer < 4; layer++) {
-                var sample = layer;
-                Profiles[sample].CellToggled = cell => ToggleCell(sample, cell);
+                var level = layer;
+                Profiles[level].CellToggled = cell => ToggleCell(level, cell);
                 // A null hover text means the pointer has left the grid, so the normal status line
                 // is restored.
-                Profiles[sample].Hovered = text => { if (text == null) { UpdateStatus(null); } else { status.Text = text; } };
+                Profiles[level].Hovered = text => { if (text == null) { UpdateStatus(null); } else { status.Text = text; } };
             }
             clearProfile.Click += (_, __) => SetProfile(0);
             fillProfile.Click += (_, __) => SetProfile(0x0F);
@@ -201,8 +201,8 @@ namespace JsdEditor {
             AuxCurrentFrame.ValueChanged += (_, __) => { if (!refreshing) { ChangeAux("Aux: текущий кадр", a => a.CurrentFrame = (byte)AuxCurrentFrame.Value); } };
             AuxFrames.ValueChanged += (_, __) => { if (!refreshing) { ChangeAux("Aux: число кадров", a => a.NumberOfFrames = (byte)AuxFrames.Value); } };
             for (var bit = 0; bit < 6; bit++) {
-                var sampleBit = bit;
-                AuxChecks[bit].CheckedChanged += (_, __) => { if (!refreshing) { ChangeAux("Aux-флаг: " + JsdInfo.AuxFlagNames[sampleBit], a => { if (AuxChecks[sampleBit].Checked) { a.Flags |= JsdInfo.AuxFlagBits[sampleBit]; } else { a.Flags = (byte)(a.Flags & ~JsdInfo.AuxFlagBits[sampleBit]); } }); } };
+                var flag = bit;
+                AuxChecks[bit].CheckedChanged += (_, __) => { if (!refreshing) { ChangeAux("Aux-флаг: " + JsdInfo.AuxFlagNames[flag], a => { if (AuxChecks[flag].Checked) { a.Flags |= JsdInfo.AuxFlagBits[flag]; } else { a.Flags = (byte)(a.Flags & ~JsdInfo.AuxFlagBits[flag]); } }); } };
             }
             // Edits are ignored for rows past the current TileLocs count.
             LocGrid.CellValueChanged += (_, e) => {

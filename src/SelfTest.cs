@@ -64,11 +64,11 @@ namespace JsdEditor
                 {
                     // The graphic check is bound to this one sample. If it is absent, the outer
                     // catch records the failure.
-                    string broken = files.Find(delegate (string p) {
+                    string graphicSample = files.Find(delegate (string p) {
                         return Path.GetFileName(p).Equals("BBNE_ROT.jsd", StringComparison.OrdinalIgnoreCase);
                     });
-                    if (broken == null) throw new FileNotFoundException("BBNE_ROT.jsd");
-                    try { CheckGraphic(broken); report.AppendLine("OK  поиск и показ STI"); }
+                    if (graphicSample == null) throw new FileNotFoundException("BBNE_ROT.jsd");
+                    try { CheckGraphic(graphicSample); report.AppendLine("OK  поиск и показ STI"); }
                     catch (Exception ex)
                     {
                         failures++;
@@ -155,15 +155,15 @@ namespace JsdEditor
             int originalTiles = s.Tiles.Count;
             // Captured before cloning so that any change leaking from the clone back into the
             // original can be detected.
-            byte originalColor = s.Tiles[0].Shape[0];
+            byte originalCell = s.Tiles[0].Shape[0];
 
             // Клон с изменёнными байтами не должен задеть оригинал.
-            JsdDocument hollow = doc.Clone();
+            JsdDocument clone = doc.Clone();
             // XOR with 0xFF always changes the byte. Together with the removed tile, an untouched
             // original shows that both Shape and the tile list were copied.
-            hollow.Structures[0].Tiles[0].Shape[0] ^= 0xFF;
-            hollow.Structures[0].Tiles.RemoveAt(hollow.Structures[0].Tiles.Count - 1);
-            if (s.Tiles[0].Shape[0] != originalColor || s.Tiles.Count != originalTiles)
+            clone.Structures[0].Tiles[0].Shape[0] ^= 0xFF;
+            clone.Structures[0].Tiles.RemoveAt(clone.Structures[0].Tiles.Count - 1);
+            if (s.Tiles[0].Shape[0] != originalCell || s.Tiles.Count != originalTiles)
                 throw new InvalidDataException("Клон не изолирован от оригинала");
 
             byte originalHp = s.HitPoints;
@@ -178,12 +178,11 @@ namespace JsdEditor
             s.Tiles.Add(new JsdTile());
             // -1 means there are no empty slots. Otherwise the first empty slot is filled, which
             // checks that a new structure in a sparse slot survives the round trip.
-            int serverSlot = -1;
+            int emptySlot = -1;
             for (int n = 0; n < doc.Count; n++)
-                if (doc.Structures[n] == null) { serverSlot = n; break; }
-            if (serverSlot >= 0) doc.Structures[serverSlot] = JsdStructure.New(serverSlot);
-            // Both are reset here, and again at 319 and 358, before each write that must carry the
-            // edits.
+                if (doc.Structures[n] == null) { emptySlot = n; break; }
+            if (emptySlot >= 0) doc.Structures[emptySlot] = JsdStructure.New(emptySlot);
+            // Both are reset here, and again before each later write that must carry the edits.
             doc.Dirty = true;
             doc.Original = null;
             byte[] edited = doc.Serialize();
@@ -198,7 +197,7 @@ namespace JsdEditor
             if (b.DestructionPartner != -5) throw new InvalidDataException("Партнёр");
             if (b.Tiles.Count != s.Tiles.Count) throw new InvalidDataException("Число тайлов");
             if (back.Stored != doc.Stored || back.DataSize != doc.DataSize) throw new InvalidDataException("Счётчики заголовка");
-            if (serverSlot >= 0 && back.Structures[serverSlot] == null) throw new InvalidDataException("Определение слота");
+            if (emptySlot >= 0 && back.Structures[emptySlot] == null) throw new InvalidDataException("Определение слота");
             if (b.HitPoints != originalHp) throw new InvalidDataException("ХП не должен меняться сам");
             int filled = 0;
             foreach (JsdTile t in b.Tiles) filled += t.Filled();
@@ -347,13 +346,13 @@ namespace JsdEditor
                 JsdStructure sample = form.Session.Current;
                 if (sample == null) return 5;
                 // Правка профиля и обратимость.
-                byte originalLaser = sample.Tiles[0].Shape[12];
+                byte originalCell = sample.Tiles[0].Shape[12];
                 // The check reads Shape[12] of tile 0 and the undo entry's name.
                 form.ToggleCell(2, 12);
-                if (sample.Tiles[0].Shape[12] == originalLaser || form.Session.UndoName != "Профиль LOS") return 6;
+                if (sample.Tiles[0].Shape[12] == originalCell || form.Session.UndoName != "Профиль LOS") return 6;
                 form.Undo();
                 // After undoing the only edit, the document must no longer count as modified.
-                if (form.Session.Document.Structures[0].Tiles[0].Shape[12] != originalLaser || form.Session.Modified)
+                if (form.Session.Document.Structures[0].Tiles[0].Shape[12] != originalCell || form.Session.Modified)
                     return 7;
                 // Флаг тоже обратимый через журнал.
                 uint flags = sample.Flags;

@@ -67,7 +67,7 @@ namespace JsdEditor
                 Need(red!=0 && green!=0 && blue!=0 && ((red|green|blue|alpha)&0xFFFF0000U)==0 && (red&green)==0 && (red&blue)==0 && (green&blue)==0 && (alpha&(red|green|blue))==0, "Некорректные маски 16-bit RGB.");
             }
             // With ETRLE, 16-byte subimage headers sit between the palette and the pixel payload.
-            int animationPos = pos; if (doc.Etrle) pos = checked(pos + frameCount * 16);
+            int subimagePos = pos; if (doc.Etrle) pos = checked(pos + frameCount * 16);
             int payloadSize = checked((int)U32(data, 8)); int auxSize = checked((int)U32(data, 48));
             byte[] payload = Slice(data, pos, payloadSize);
             byte[] allPixels = payload;
@@ -80,7 +80,7 @@ namespace JsdEditor
                 {
                     // Subimage header layout: data offset, data size, X, Y, height, width. The
                     // offset is relative to the payload start.
-                    int h = animationPos + index * 16; f.X = (short)U16(data, h + 8); f.Y = (short)U16(data, h + 10);
+                    int h = subimagePos + index * 16; f.X = (short)U16(data, h + 8); f.Y = (short)U16(data, h + 10);
                     f.Height = U16(data, h + 12); f.Width = U16(data, h + 14);
                     f.Encoded = Slice(payload, checked((int)U32(data, h)), checked((int)U32(data, h + 4)));
                 }

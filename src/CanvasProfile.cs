@@ -402,7 +402,7 @@ namespace JsdEditor
 
         public ProfileGrid()
         {
-            Size = new System.Drawing.Size(140, 140);
+            Size = new Size(140, 140);
             DoubleBuffered = true;
             Cursor = Cursors.Hand;
             TabStop = false;
@@ -444,7 +444,7 @@ namespace JsdEditor
             }
         }
 
-        int IndexAt(System.Drawing.Point p)
+        int IndexAt(Point p)
         {
             int cell = Cell;
             int x = p.X / cell;
@@ -481,7 +481,7 @@ namespace JsdEditor
             }
         }
 
-        protected override void OnMouseLeave(System.EventArgs e)
+        protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
             hover = -1;

@@ -143,7 +143,7 @@ namespace JsdEditor
                     JsdTile tile = structure.Tiles[t];
                     // Matches the cube placement, running from X*5−2 to X*5+3, the outer edges of
                     // the tile's five cells.
-                    float u0 = tile.X * 5 - 2e0f, v0 = tile.Y * 5 - 2e0f;
+                    float u0 = tile.X * 5 - 2f, v0 = tile.Y * 5 - 2f;
                     PointF[] p = new PointF[4];
                     float d;
                     p[0] = Project(u0, v0, 0, out d);
@@ -153,9 +153,9 @@ namespace JsdEditor
                     g.DrawPolygon(t == selected ? selPen : grid, p);
                 }
 
-            List<Cube> ordered = new List<Cube>(cubes);
-            float[] key = new float[ordered.Count];
-            for (int t = 0; t < ordered.Count; t++)
+            Cube[] ordered = cubes.ToArray();
+            float[] key = new float[ordered.Length];
+            for (int t = 0; t < ordered.Length; t++)
             {
                 Cube c = ordered[t];
                 float view = (c.U + 0.5f) * sy + (c.V + 0.5f) * cy;
@@ -163,12 +163,11 @@ namespace JsdEditor
                 // sort draws far cubes first, so nearer ones paint over them.
                 key[t] = view * (float)Math.Cos(pitch) + (c.W + 0.5f) * (float)Math.Sin(pitch);
             }
-            Cube[] arr = ordered.ToArray();
-            Array.Sort(key, arr);
+            Array.Sort(key, ordered);
 
             using (Pen dark = new Pen(Color.FromArgb(150, 0, 0, 0)))
             using (Pen edge = new Pen(Theme.Text, 1.3f))
-                foreach (Cube c in arr)
+                foreach (Cube c in ordered)
                 {
                     PointF[] p = new PointF[8];
                     float d;

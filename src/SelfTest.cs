@@ -428,7 +428,7 @@ namespace JsdEditor
                 }
                 catch (Exception ex)
                 {
-                    System.IO.File.WriteAllText(shot + ".error.txt",
+                    File.WriteAllText(shot + ".error.txt",
                         ex.ToString(), new UTF8Encoding(false));
                 }
                 form.Close();

@@ -225,7 +225,7 @@ namespace JsdEditor
         private sealed class UndoState { public JsdDocument Document; public int Selected, Tile, Revision; public string Name; public long Size; }
         public void Open(string path)
         {
-            JsdDocument loaded=JsdDocument.Load(path); Document=loaded; PathName=Path.GetFullPath(path);
+            Document=JsdDocument.Load(path); PathName=Path.GetFullPath(path);
             Selected=FirstDefined(); Tile=0; undo.Clear(); undoBytes=0; revision=savedRevision=nextRevision=0; Graphic=null; StiPath=null; GraphicNote="";
             string sti=FindSti(PathName);
             // A damaged graphic does not stop the JSD from opening; its error becomes the note.
